@@ -109,9 +109,13 @@ namespace DalriNo
             if (!this._suspend)
             {
                 this._suspend = true;
-                foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                // A device check on the timer's thread may change the lists meanwhile.
+                lock (this._syncRoot)
                 {
-                    device.Unacquire();
+                    foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                    {
+                        device.Unacquire();
+                    }
                 }
             }
         }
@@ -121,9 +125,13 @@ namespace DalriNo
             if (this._suspend)
             {
                 this._suspend = false;
-                foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                // A device check on the timer's thread may change the lists meanwhile.
+                lock (this._syncRoot)
                 {
-                    device.Acquire();
+                    foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                    {
+                        device.Acquire();
+                    }
                 }
             }
         }

@@ -18,54 +18,54 @@ namespace DalriNo.dinput
                 KeyMap[i] = new Dictionary<JoystickOffset, int>();
             }
 
-            KeyMap[0][JoystickOffset.X] = Axis.valueLeftThumbX;
-            KeyMap[0][JoystickOffset.Y] = Axis.valueLeftThumbY;
-            KeyMap[0][JoystickOffset.RotationX] = Axis.valueRightThumbX;
-            KeyMap[0][JoystickOffset.RotationY] = Axis.valueRightThumbY;
-            KeyMap[0][JoystickOffset.Buttons0] = Keycode.keyButtonA;
-            KeyMap[0][JoystickOffset.Buttons1] = Keycode.keyButtonB;
-            KeyMap[0][JoystickOffset.Buttons2] = Keycode.keyButtonX;
-            KeyMap[0][JoystickOffset.Buttons3] = Keycode.keyButtonY;
-            KeyMap[0][JoystickOffset.Buttons4] = Keycode.keyButtonL1;
-            KeyMap[0][JoystickOffset.Buttons5] = Keycode.keyButtonR1;
-            KeyMap[0][JoystickOffset.Buttons6] = Keycode.keyButtonStart;
-            KeyMap[0][JoystickOffset.Buttons7] = Keycode.keyButtonStart;
-            KeyMap[0][JoystickOffset.Buttons8] = Keycode.keyButtonThumbL;
-            KeyMap[0][JoystickOffset.Buttons9] = Keycode.keyButtonThumbR;
+            KeyMap[0][JoystickOffset.X] = InputStates.AXIS_X;
+            KeyMap[0][JoystickOffset.Y] = InputStates.AXIS_Y;
+            KeyMap[0][JoystickOffset.RotationX] = InputStates.AXIS_Z;
+            KeyMap[0][JoystickOffset.RotationY] = InputStates.AXIS_RZ;
+            KeyMap[0][JoystickOffset.Buttons0] = InputStates.BTN_A;
+            KeyMap[0][JoystickOffset.Buttons1] = InputStates.BTN_B;
+            KeyMap[0][JoystickOffset.Buttons2] = InputStates.BTN_X;
+            KeyMap[0][JoystickOffset.Buttons3] = InputStates.BTN_Y;
+            KeyMap[0][JoystickOffset.Buttons4] = InputStates.BTN_L1;
+            KeyMap[0][JoystickOffset.Buttons5] = InputStates.BTN_R1;
+            KeyMap[0][JoystickOffset.Buttons6] = InputStates.BTN_SELECT;
+            KeyMap[0][JoystickOffset.Buttons7] = InputStates.BTN_START;
+            KeyMap[0][JoystickOffset.Buttons8] = InputStates.BTN_L3;
+            KeyMap[0][JoystickOffset.Buttons9] = InputStates.BTN_R3;
 
-            KeyMap[1][JoystickOffset.X] = Axis.valueLeftThumbX;
-            KeyMap[1][JoystickOffset.Y] = Axis.valueLeftThumbY;
-            KeyMap[1][JoystickOffset.Z] = Axis.valueRightThumbX;
-            KeyMap[1][JoystickOffset.RotationZ] = Axis.valueRightThumbY;
-            KeyMap[1][JoystickOffset.Buttons0] = Keycode.keyButtonY;
-            KeyMap[1][JoystickOffset.Buttons1] = Keycode.keyButtonB;
-            KeyMap[1][JoystickOffset.Buttons2] = Keycode.keyButtonA;
-            KeyMap[1][JoystickOffset.Buttons3] = Keycode.keyButtonX;
-            KeyMap[1][JoystickOffset.Buttons4] = Keycode.keyButtonL1;
-            KeyMap[1][JoystickOffset.Buttons5] = Keycode.keyButtonR1;
-            KeyMap[1][JoystickOffset.Buttons6] = Keycode.keyButtonL2;
-            KeyMap[1][JoystickOffset.Buttons7] = Keycode.keyButtonR2;
-            KeyMap[1][JoystickOffset.Buttons8] = Keycode.keyButtonSelect;
-            KeyMap[1][JoystickOffset.Buttons9] = Keycode.keyButtonStart;
-            KeyMap[1][JoystickOffset.Buttons10] = Keycode.keyButtonThumbL;
-            KeyMap[1][JoystickOffset.Buttons11] = Keycode.keyButtonThumbR;
+            KeyMap[1][JoystickOffset.X] = InputStates.AXIS_X;
+            KeyMap[1][JoystickOffset.Y] = InputStates.AXIS_Y;
+            KeyMap[1][JoystickOffset.Z] = InputStates.AXIS_Z;
+            KeyMap[1][JoystickOffset.RotationZ] = InputStates.AXIS_RZ;
+            KeyMap[1][JoystickOffset.Buttons0] = InputStates.BTN_Y;
+            KeyMap[1][JoystickOffset.Buttons1] = InputStates.BTN_B;
+            KeyMap[1][JoystickOffset.Buttons2] = InputStates.BTN_A;
+            KeyMap[1][JoystickOffset.Buttons3] = InputStates.BTN_X;
+            KeyMap[1][JoystickOffset.Buttons4] = InputStates.BTN_L1;
+            KeyMap[1][JoystickOffset.Buttons5] = InputStates.BTN_R1;
+            KeyMap[1][JoystickOffset.Buttons6] = InputStates.BTN_L2;
+            KeyMap[1][JoystickOffset.Buttons7] = InputStates.BTN_R2;
+            KeyMap[1][JoystickOffset.Buttons8] = InputStates.BTN_SELECT;
+            KeyMap[1][JoystickOffset.Buttons9] = InputStates.BTN_START;
+            KeyMap[1][JoystickOffset.Buttons10] = InputStates.BTN_L3;
+            KeyMap[1][JoystickOffset.Buttons11] = InputStates.BTN_R3;
 
-            KeyMap[2][JoystickOffset.X] = Axis.valueLeftThumbX;
-            KeyMap[2][JoystickOffset.Y] = Axis.valueLeftThumbY;
-            KeyMap[2][JoystickOffset.Z] = Axis.valueRightThumbX;
-            KeyMap[2][JoystickOffset.RotationZ] = Axis.valueRightThumbY;
-            KeyMap[2][JoystickOffset.Buttons0] = Keycode.keyButtonA;
-            KeyMap[2][JoystickOffset.Buttons1] = Keycode.keyButtonB;
-            KeyMap[2][JoystickOffset.Buttons3] = Keycode.keyButtonX;
-            KeyMap[2][JoystickOffset.Buttons4] = Keycode.keyButtonY;
-            KeyMap[2][JoystickOffset.Buttons6] = Keycode.keyButtonL1;
-            KeyMap[2][JoystickOffset.Buttons7] = Keycode.keyButtonR1;
-            KeyMap[2][JoystickOffset.Buttons8] = Keycode.keyButtonL2;
-            KeyMap[2][JoystickOffset.Buttons9] = Keycode.keyButtonR2;
-            KeyMap[2][JoystickOffset.Buttons10] = Keycode.keyButtonSelect;
-            KeyMap[2][JoystickOffset.Buttons11] = Keycode.keyButtonStart;
-            KeyMap[2][JoystickOffset.Buttons13] = Keycode.keyButtonThumbL;
-            KeyMap[2][JoystickOffset.Buttons14] = Keycode.keyButtonThumbR;
+            KeyMap[2][JoystickOffset.X] = InputStates.AXIS_X;
+            KeyMap[2][JoystickOffset.Y] = InputStates.AXIS_Y;
+            KeyMap[2][JoystickOffset.Z] = InputStates.AXIS_Z;
+            KeyMap[2][JoystickOffset.RotationZ] = InputStates.AXIS_RZ;
+            KeyMap[2][JoystickOffset.Buttons0] = InputStates.BTN_A;
+            KeyMap[2][JoystickOffset.Buttons1] = InputStates.BTN_B;
+            KeyMap[2][JoystickOffset.Buttons3] = InputStates.BTN_X;
+            KeyMap[2][JoystickOffset.Buttons4] = InputStates.BTN_Y;
+            KeyMap[2][JoystickOffset.Buttons6] = InputStates.BTN_L1;
+            KeyMap[2][JoystickOffset.Buttons7] = InputStates.BTN_R1;
+            KeyMap[2][JoystickOffset.Buttons8] = InputStates.BTN_L2;
+            KeyMap[2][JoystickOffset.Buttons9] = InputStates.BTN_R2;
+            KeyMap[2][JoystickOffset.Buttons10] = InputStates.BTN_SELECT;
+            KeyMap[2][JoystickOffset.Buttons11] = InputStates.BTN_START;
+            KeyMap[2][JoystickOffset.Buttons13] = InputStates.BTN_L3;
+            KeyMap[2][JoystickOffset.Buttons14] = InputStates.BTN_R3;
         }
 
         private Dictionary<JoystickOffset, int> _currentKeyMap;
@@ -110,42 +110,42 @@ namespace DalriNo.dinput
                 var offset = update.Offset;
                 if (offset >= JoystickOffset.PointOfViewControllers0 && offset <= JoystickOffset.PointOfViewControllers3)
                 {
-                    output.SetKey(Keycode.keyButtonDpadUp, false);
-                    output.SetKey(Keycode.keyButtonDpadDown, false);
-                    output.SetKey(Keycode.keyButtonDpadLeft, false);
-                    output.SetKey(Keycode.keyButtonDpadRight, false);
+                    output.SetKey(InputStates.BTN_DPAD_UP, false);
+                    output.SetKey(InputStates.BTN_DPAD_DOWN, false);
+                    output.SetKey(InputStates.BTN_DPAD_LEFT, false);
+                    output.SetKey(InputStates.BTN_DPAD_RIGHT, false);
 
                     switch (update.Value)
                     {
                         case -1:
                             break;
                         case 0:
-                            output.SetKey(Keycode.keyButtonDpadUp, true);
+                            output.SetKey(InputStates.BTN_DPAD_UP, true);
                             break;
                         case 4500:
-                            output.SetKey(Keycode.keyButtonDpadUp, true);
-                            output.SetKey(Keycode.keyButtonDpadRight, true);
+                            output.SetKey(InputStates.BTN_DPAD_UP, true);
+                            output.SetKey(InputStates.BTN_DPAD_RIGHT, true);
                             break;
                         case 9000:
-                            output.SetKey(Keycode.keyButtonDpadRight, true);
+                            output.SetKey(InputStates.BTN_DPAD_RIGHT, true);
                             break;
                         case 13500:
-                            output.SetKey(Keycode.keyButtonDpadRight, true);
-                            output.SetKey(Keycode.keyButtonDpadDown, true);
+                            output.SetKey(InputStates.BTN_DPAD_RIGHT, true);
+                            output.SetKey(InputStates.BTN_DPAD_DOWN, true);
                             break;
                         case 18000:
-                            output.SetKey(Keycode.keyButtonDpadDown, true);
+                            output.SetKey(InputStates.BTN_DPAD_DOWN, true);
                             break;
                         case 22500:
-                            output.SetKey(Keycode.keyButtonDpadLeft, true);
-                            output.SetKey(Keycode.keyButtonDpadDown, true);
+                            output.SetKey(InputStates.BTN_DPAD_LEFT, true);
+                            output.SetKey(InputStates.BTN_DPAD_DOWN, true);
                             break;
                         case 27000:
-                            output.SetKey(Keycode.keyButtonDpadLeft, true);
+                            output.SetKey(InputStates.BTN_DPAD_LEFT, true);
                             break;
                         case 31500:
-                            output.SetKey(Keycode.keyButtonDpadUp, true);
-                            output.SetKey(Keycode.keyButtonDpadLeft, true);
+                            output.SetKey(InputStates.BTN_DPAD_UP, true);
+                            output.SetKey(InputStates.BTN_DPAD_LEFT, true);
                             break;
                     }
                 }

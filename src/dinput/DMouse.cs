@@ -10,14 +10,14 @@ namespace DalriNo.dinput
         static DMouse()
         {
             KeyMap = new Dictionary<MouseOffset, int>();
-            KeyMap[MouseOffset.Buttons0] = Keycode.keyButtonMouseLeft;
-            KeyMap[MouseOffset.Buttons1] = Keycode.keyButtonMouseRight;
-            KeyMap[MouseOffset.Buttons2] = Keycode.keyButtonMouseMiddle;
-            KeyMap[MouseOffset.Buttons3] = Keycode.keyButtonMouse3;
-            KeyMap[MouseOffset.Buttons4] = Keycode.keyButtonMouse4;
-            KeyMap[MouseOffset.Buttons5] = Keycode.keyButtonMouse5;
-            KeyMap[MouseOffset.Buttons6] = Keycode.keyButtonMouse6;
-            KeyMap[MouseOffset.Buttons7] = Keycode.keyButtonMouse6;
+            KeyMap[MouseOffset.Buttons0] = InputStates.BTN_MOUSE_LEFT;
+            KeyMap[MouseOffset.Buttons1] = InputStates.BTN_MOUSE_RIGHT;
+            KeyMap[MouseOffset.Buttons2] = InputStates.BTN_MOUSE_MIDDLE;
+            KeyMap[MouseOffset.Buttons3] = InputStates.BTN_MOUSE_0;
+            KeyMap[MouseOffset.Buttons4] = InputStates.BTN_MOUSE_1;
+            KeyMap[MouseOffset.Buttons5] = InputStates.BTN_MOUSE_2;
+            KeyMap[MouseOffset.Buttons6] = InputStates.BTN_MOUSE_3;
+            KeyMap[MouseOffset.Buttons7] = InputStates.BTN_MOUSE_3;
 
             KeyMap[MouseOffset.X] = 0;
             KeyMap[MouseOffset.Y] = 1;
@@ -51,9 +51,9 @@ namespace DalriNo.dinput
                 }
             }
 
-            output.SetAxis(Axis.valueMouseX, axis[0]);
-            output.SetAxis(Axis.valueMouseY, axis[1]);
-            output.SetAxis(Axis.valueMouseWheel, axis[2]);
+            output.SetAxis(InputStates.AXIS_MOUSE_X, axis[0]);
+            output.SetAxis(InputStates.AXIS_MOUSE_Y, axis[1]);
+            output.SetAxis(InputStates.AXIS_MOUSE_Z, axis[2]);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web;
+using AppInfo = DalriNo.DalriNo.AppInfo;
 
 namespace DalriNo.platform
 {

@@ -24,10 +24,10 @@ namespace DalriNo.xinput
 
         private static readonly int[] _keycodes = new int[]
         {
-            Keycode.keyButtonA, Keycode.keyButtonB, Keycode.keyButtonX, Keycode.keyButtonY, //
-            Keycode.keyButtonDpadUp, Keycode.keyButtonDpadDown, Keycode.keyButtonDpadLeft, Keycode.keyButtonDpadRight, //
-            Keycode.keyButtonThumbL, Keycode.keyButtonThumbR, Keycode.keyButtonL1, Keycode.keyButtonR1, //
-            Keycode.keyButtonStart, Keycode.keyButtonSelect
+            InputStates.BTN_A, InputStates.BTN_B, InputStates.BTN_X, InputStates.BTN_Y, //
+            InputStates.BTN_DPAD_UP, InputStates.BTN_DPAD_DOWN, InputStates.BTN_DPAD_LEFT, InputStates.BTN_DPAD_RIGHT, //
+            InputStates.BTN_L3, InputStates.BTN_R3, InputStates.BTN_L1, InputStates.BTN_R1, //
+            InputStates.BTN_START, InputStates.BTN_SELECT
         };
 
         public XInputDevice(XInputSource mgr, int id) : base(Feature.Key | Feature.Joystick | Feature.Motor)
@@ -68,18 +68,18 @@ namespace DalriNo.xinput
                         output.SetKey(_keycodes[i], ((int)_state.Gamepad.Buttons & (int)_bitmapButtonFlags[i]) != 0);
                     }
 
-                    output.SetAxis(Axis.valueLeftThumbX, GetAxisValue(_state.Gamepad.LeftThumbX));
-                    output.SetAxis(Axis.valueLeftThumbY, -GetAxisValue(_state.Gamepad.LeftThumbY));
-                    output.SetAxis(Axis.valueRightThumbX, GetAxisValue(_state.Gamepad.RightThumbX));
-                    output.SetAxis(Axis.valueRightThumbY, -GetAxisValue(_state.Gamepad.RightThumbY));
+                    output.SetAxis(InputStates.AXIS_X, GetAxisValue(_state.Gamepad.LeftThumbX));
+                    output.SetAxis(InputStates.AXIS_Y, -GetAxisValue(_state.Gamepad.LeftThumbY));
+                    output.SetAxis(InputStates.AXIS_Z, GetAxisValue(_state.Gamepad.RightThumbX));
+                    output.SetAxis(InputStates.AXIS_RZ, -GetAxisValue(_state.Gamepad.RightThumbY));
 
                     var f = _state.Gamepad.LeftTrigger / 255.0f;
-                    output.SetAxis(Axis.valueLeftTrigger, f);
-                    output.SetKey(Keycode.keyButtonL2, f > 0.99f);
+                    output.SetAxis(InputStates.AXIS_L2, f);
+                    output.SetKey(InputStates.BTN_L2, f > 0.99f);
 
                     f = _state.Gamepad.RightTrigger / 255.0f;
-                    output.SetAxis(Axis.valueRightTrigger, f);
-                    output.SetKey(Keycode.keyButtonR2, f > 0.99f);
+                    output.SetAxis(InputStates.AXIS_R2, f);
+                    output.SetKey(InputStates.BTN_R2, f > 0.99f);
                 }
 
                 return true;
