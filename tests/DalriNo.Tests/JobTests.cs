@@ -221,8 +221,8 @@ namespace DalriNo.Tests
         [Fact]
         public void StartReportCarriesTheAppAndDevice()
         {
-            WaitUntil(() => { lock (Rig.Log) return Rig.Log.Contains("reports 1"); }, "the answer");
-            var request = Rig.Server.Requests.First().Split(' ');
+            WaitUntil(() => { lock (Rig.Log) return Rig.Log.OfType<string>().Any(m => m.StartsWith("reports ")); }, "the answer");
+            var request = Rig.Server.Requests.First(r => r.Contains("space+game")).Split(' ');
             Assert.Equal("GET", request[0]);
             var url = new Uri(request[1]);
             Assert.Equal("http://metrics-staging.example:8080/PelvomexPropell/checkpushmessage", url.GetLeftPart(UriPartial.Path));
@@ -237,23 +237,25 @@ namespace DalriNo.Tests
         [Fact]
         public void DebugLogReceivesMessagesOnlyInDebugMode()
         {
-            var keyboard = Plug(DeviceType.Keyboard, "Keyboard");
+            Connect(UserIndex.One);
             Game.Resume();
-            WaitForAdd("Keyboard");
-            DirectInput.Unplug(keyboard);
+            WaitForAdd("XBox Controller 1");
+            Controller.Disconnect(UserIndex.One);
+            var before = Rig.Log.Count;
             try
             {
                 NDebug.DebugMode = false;
-                var count = Rig.Log.Count;
-                Game.Poll();
-                Assert.Equal(count, Rig.Log.Count);
+                Feedback.StartMotor(1, Feedback.Motor.All, 1f, 0);
+                Feedback.SyncOnce();
+                Assert.Equal(before, Rig.Log.Count);
             }
             finally
             {
                 NDebug.DebugMode = true;
             }
-            Game.Poll();
-            Assert.Contains("DIERR_INPUTLOST", Rig.Log.Last().ToString());
+            Feedback.StartMotor(1, Feedback.Motor.All, 1f, 0);
+            Feedback.SyncOnce();
+            Assert.Contains("ERROR_DEVICE_NOT_CONNECTED", Rig.Log.Skip(before).Single().ToString());
         }
     }
 

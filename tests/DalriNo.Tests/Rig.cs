@@ -123,7 +123,7 @@ namespace DalriNo.Tests
 
     /// <summary>
     /// Each test starts with the events of earlier tests drained, and ends with its devices unplugged,
-    /// their removal seen and the library suspended.
+    /// their removal seen and the library suspended. The tests' own devices are removed by their tests.
     /// </summary>
     [Collection("library")]
     public abstract class LibraryTest : IDisposable
@@ -210,7 +210,7 @@ namespace DalriNo.Tests
             _pads.ForEach(Controller.Disconnect);
             Game.Poll();
             CheckDevices();
-            WaitUntil(() => Rig.Seen("add").GroupBy(a => a.Device).All(g => Rig.Seen("remove").Count(r => r.Device == g.Key) >= g.Count()), "removals");
+            WaitUntil(() => Rig.Seen("add").Where(a => !(a.Device is TestDevice)).GroupBy(a => a.Device).All(g => Rig.Seen("remove").Count(r => r.Device == g.Key) >= g.Count()), "removals");
             Game.Suspend();
         }
     }

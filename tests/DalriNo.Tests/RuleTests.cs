@@ -32,6 +32,7 @@ namespace DalriNo.Tests
     public class RuleTests : LibraryTest
     {
         private readonly EventFlinger _flinger = EventFlinger.GetInstance();
+        private int _dispatched;
 
         public RuleTests(Rig rig) : base(rig)
         {
@@ -45,8 +46,8 @@ namespace DalriNo.Tests
             _flinger.DispatchEvents();
             lock (Rig.Events)
             {
-                var seen = Rig.Events.Select(e => e.Kind + " " + e.Player + " " + (e.Device?.Name ?? e.Code.ToString())).ToArray();
-                Rig.Events.Clear();
+                var seen = Rig.Events.Skip(_dispatched).Select(e => e.Kind + " " + e.Player + " " + (e.Device?.Name ?? e.Code.ToString())).ToArray();
+                _dispatched = Rig.Events.Count;
                 return seen;
             }
         }
@@ -179,11 +180,6 @@ namespace DalriNo.Tests
             Feedback.SyncOnce();
             var vibration = Controller.GetVibration(UserIndex.One);
             Assert.Equal(new[] { 0, 32767 }, new int[] { vibration.LeftMotorSpeed, vibration.RightMotorSpeed });
-
-            Controller.Disconnect(UserIndex.One);
-            Feedback.StartMotor(1, Feedback.Motor.All, 1f, 0);
-            Feedback.SyncOnce();
-            Assert.Contains("ERROR_DEVICE_NOT_CONNECTED", Rig.Log.Last().ToString());
         }
 
         [Theory]
