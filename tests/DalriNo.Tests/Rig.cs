@@ -94,10 +94,8 @@ namespace DalriNo.Tests
             EventFlinger.ControllerGestureEvent += (id, e) => Record("gesture", id, 0, e.Data);
             EventFlinger.ControllerBrainwaveEvent += (id, e) => Record("brainwave", id, 0, e.Data);
             EventFlinger.ControllerAttitudeEvent += (id, e) => Record("attitude", id, 0, e.Data);
-            Game.Init(new DalriNo.AppInfo { PackageName = "com.example.space game", GameName = "Space & Time", Version = "2.1" }, 2);
+            DalriNo.GetInstance().Init(new DalriNo.AppInfo { PackageName = "com.example.space game", GameName = "Space & Time", Version = "2.1" }, 2);
         }
-
-        public static DalriNo Game => DalriNo.GetInstance();
 
         private void Record(string kind, int player, int code, float[] values = null, GenericDevice device = null)
         {
