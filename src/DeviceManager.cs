@@ -98,8 +98,9 @@ namespace DalriNo
             catch (Exception exception)
             {
                 NDebug.WriteLine(exception);
+                UnregisterDevice(d);
             }
-            // False means registration or Init threw, and the device was not queued.
+            // False means registration or Init threw; the device was unregistered and not queued.
             return false;
         }
 

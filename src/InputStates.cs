@@ -166,6 +166,7 @@ namespace DalriNo
         public const int BTN_MOUSE_1 = 260;
         public const int BTN_MOUSE_2 = 261;
         public const int BTN_MOUSE_3 = 262;
+        public const int BTN_MOUSE_4 = 263;
         public const int BTN_A = 272;
         public const int BTN_B = 273;
         public const int BTN_X = 274;

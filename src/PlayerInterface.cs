@@ -211,8 +211,12 @@ namespace DalriNo
                 {
                     this._allInputDevices.Add(inputSource);
                 }
-                // The device is acquired only after it is fully registered with this player.
-                d.Acquire();
+                // The device is acquired only after it is fully registered with this player, and only
+                // while the player is not suspended; Resume acquires it otherwise.
+                if (!this._suspend)
+                {
+                    d.Acquire();
+                }
                 return true;
             }
         }

@@ -17,7 +17,7 @@ namespace DalriNo.dinput
             KeyMap[MouseOffset.Buttons4] = InputStates.BTN_MOUSE_1;
             KeyMap[MouseOffset.Buttons5] = InputStates.BTN_MOUSE_2;
             KeyMap[MouseOffset.Buttons6] = InputStates.BTN_MOUSE_3;
-            KeyMap[MouseOffset.Buttons7] = InputStates.BTN_MOUSE_3;
+            KeyMap[MouseOffset.Buttons7] = InputStates.BTN_MOUSE_4;
 
             KeyMap[MouseOffset.X] = 0;
             KeyMap[MouseOffset.Y] = 1;

@@ -81,7 +81,7 @@ namespace DalriNo.platform
 
                 return Convert.ToBase64String(hash);
             }
-            catch (NotImplementedException e)
+            catch (Exception e)
             {
                 NDebug.WriteLine(e);
             }

@@ -48,9 +48,12 @@ namespace DalriNo.platform
                 );
                 request.Method = "GET";
 
-                var sr = new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8);
-                string result = sr.ReadToEnd();
-                sr.Dispose();
+                string result;
+                using (var response = request.GetResponse())
+                using (var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                {
+                    result = sr.ReadToEnd();
+                }
 
                 NDebug.WriteLine(result);
             }
