@@ -224,26 +224,26 @@ namespace DalriNo
         public const int AXIS_ATTI_X = 26;
         public const int AXIS_ATTI_Y = 27;
         public const int AXIS_ATTI_Z = 28;
-        public const int AXIS_ATTI_PITCH = 0x1d;
+        public const int AXIS_ATTI_PITCH = 29;
         public const int AXIS_ATTI_YAW = 30;
-        public const int AXIS_ATTI_ROLL = 0x1f;
-        public const int AXIS_BRAIN_SIGNAL = 0x20;
-        public const int AXIS_BRAIN_ATTENTION = 0x21;
-        public const int AXIS_BRAIN_MEDIATION = 0x22;
+        public const int AXIS_ATTI_ROLL = 31;
+        public const int AXIS_BRAIN_SIGNAL = 32;
+        public const int AXIS_BRAIN_ATTENTION = 33;
+        public const int AXIS_BRAIN_MEDIATION = 34;
         private readonly int _player;
         /// <summary>
-        /// 8 words x 64 bits = 512 key codes; the arrays below use the same sizes as literals.
+        /// 8 words x 64 bits = 512 key codes.
         /// </summary>
         private const int KeyCount = 8;
-        private const int AxisCount = 0x23;
+        private const int AxisCount = 35;
         /// <summary>
         /// Foreground holds the live state written by input sources. Background holds what has
         /// already been sent as events and is only updated inside ProcessKeys and ProcessAxis.
         /// </summary>
-        private readonly ulong[] _keyStatesForeground = new ulong[8];
-        private readonly ulong[] _keyStatesBackground = new ulong[8];
-        private readonly float[] _axisStatesForeground = new float[0x23];
-        private readonly float[] _axisStatesBackground = new float[0x23];
+        private readonly ulong[] _keyStatesForeground = new ulong[KeyCount];
+        private readonly ulong[] _keyStatesBackground = new ulong[KeyCount];
+        private readonly float[] _axisStatesForeground = new float[AxisCount];
+        private readonly float[] _axisStatesBackground = new float[AxisCount];
 
         internal InputStates(int player)
         {
@@ -257,7 +257,7 @@ namespace DalriNo
             // throws.
             int index = keyCode & 0x3f;
             int word = keyCode >> 6;
-            ulong mask = ((ulong) 1L) << (index & 0x3f);
+            ulong mask = 1UL << index;
             if (down)
             {
                 this._keyStatesForeground[word] |= mask;
@@ -284,7 +284,7 @@ namespace DalriNo
             }
             int index = keyCode & 0x3f;
             int word = keyCode >> 6;
-            ulong mask = ((ulong) 1L) << (index & 0x3f);
+            ulong mask = 1UL << index;
             return ((this._keyStatesForeground[word] & mask) != 0L);
         }
 
@@ -310,7 +310,7 @@ namespace DalriNo
             // keyCode tracks the absolute bit position, always word * 64 + bit, so it must advance
             // for every bit whether or not the word changed.
             int keyCode = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < KeyCount; i++)
             {
                 ulong current = this._keyStatesForeground[i];
                 ulong previous = this._keyStatesBackground[i];
@@ -331,7 +331,7 @@ namespace DalriNo
                             // 1 means pressed, 0 means released.
                             keyEvent.Action = (currentBit == 0L) ? 0 : 1;
                             keyEvent.PlayerId = this._player;
-                            eventFlinger.SendEvent<EventFlinger.KeyEvent>(keyEvent, true);
+                            eventFlinger.SendEvent(keyEvent);
                         }
                         keyCode++;
                         mask = mask << 1;
@@ -348,7 +348,7 @@ namespace DalriNo
 
         private void ProcessAxis(EventFlinger eventFlinger)
         {
-            for (int i = 0; i < 0x23; i++)
+            for (int i = 0; i < AxisCount; i++)
             {
                 float current = this._axisStatesForeground[i];
                 float previous = this._axisStatesBackground[i];
@@ -360,67 +360,67 @@ namespace DalriNo
                     // CheckAndSetRange also marks the rest of the group as reported. For example,
                     // if mouse X and Y both move, i = 1 sends one Mouse event carrying X, Y and Z,
                     // and i = 2 then compares equal and sends nothing more.
-                    if (this.CheckAndSetRange(i, 1, 3))
+                    if (this.CheckAndSetRange(i, AXIS_MOUSE_X, AXIS_MOUSE_Z))
                     {
                         EventFlinger.SensorEvent mouseEvent = eventFlinger.ObtainEvent<EventFlinger.SensorEvent>();
                         mouseEvent.Type = GenericDevice.Feature.Mouse;
-                        mouseEvent.Data[0] = this._axisStatesForeground[1];
-                        mouseEvent.Data[1] = this._axisStatesForeground[2];
-                        mouseEvent.Data[2] = this._axisStatesForeground[3];
+                        mouseEvent.Data[0] = this._axisStatesForeground[AXIS_MOUSE_X];
+                        mouseEvent.Data[1] = this._axisStatesForeground[AXIS_MOUSE_Y];
+                        mouseEvent.Data[2] = this._axisStatesForeground[AXIS_MOUSE_Z];
                         inputEvent = mouseEvent;
                     }
-                    else if (this.CheckAndSetRange(i, 8, 15))
+                    else if (this.CheckAndSetRange(i, AXIS_X, AXIS_HAT_Y))
                     {
                         EventFlinger.AxisEvent axisEvent = eventFlinger.ObtainEvent<EventFlinger.AxisEvent>();
-                        axisEvent.Values[0] = this._axisStatesForeground[8];
-                        axisEvent.Values[1] = this._axisStatesForeground[9];
-                        axisEvent.Values[2] = this._axisStatesForeground[10];
-                        axisEvent.Values[3] = this._axisStatesForeground[11];
-                        axisEvent.Values[4] = this._axisStatesForeground[12];
-                        axisEvent.Values[5] = this._axisStatesForeground[13];
-                        axisEvent.Values[6] = this._axisStatesForeground[14];
-                        axisEvent.Values[7] = this._axisStatesForeground[15];
+                        axisEvent.Values[0] = this._axisStatesForeground[AXIS_X];
+                        axisEvent.Values[1] = this._axisStatesForeground[AXIS_Y];
+                        axisEvent.Values[2] = this._axisStatesForeground[AXIS_Z];
+                        axisEvent.Values[3] = this._axisStatesForeground[AXIS_RZ];
+                        axisEvent.Values[4] = this._axisStatesForeground[AXIS_L2];
+                        axisEvent.Values[5] = this._axisStatesForeground[AXIS_R2];
+                        axisEvent.Values[6] = this._axisStatesForeground[AXIS_HAT_X];
+                        axisEvent.Values[7] = this._axisStatesForeground[AXIS_HAT_Y];
                         inputEvent = axisEvent;
                     }
-                    else if (this.CheckAndSetRange(i, 20, 0x16))
+                    else if (this.CheckAndSetRange(i, AXIS_ACC_X, AXIS_ACC_Z))
                     {
                         EventFlinger.SensorEvent accelerationEvent = eventFlinger.ObtainEvent<EventFlinger.SensorEvent>();
                         accelerationEvent.Type = GenericDevice.Feature.Acceleration;
-                        accelerationEvent.Data[0] = this._axisStatesForeground[20];
-                        accelerationEvent.Data[1] = this._axisStatesForeground[0x15];
-                        accelerationEvent.Data[2] = this._axisStatesForeground[0x16];
+                        accelerationEvent.Data[0] = this._axisStatesForeground[AXIS_ACC_X];
+                        accelerationEvent.Data[1] = this._axisStatesForeground[AXIS_ACC_Y];
+                        accelerationEvent.Data[2] = this._axisStatesForeground[AXIS_ACC_Z];
                         inputEvent = accelerationEvent;
                     }
-                    else if (this.CheckAndSetRange(i, 0x17, 0x19))
+                    else if (this.CheckAndSetRange(i, AXIS_GYRO_X, AXIS_GYRO_Z))
                     {
                         EventFlinger.SensorEvent gyroscopeEvent = eventFlinger.ObtainEvent<EventFlinger.SensorEvent>();
                         gyroscopeEvent.Type = GenericDevice.Feature.Gyroscope;
-                        gyroscopeEvent.Data[0] = this._axisStatesForeground[0x17];
-                        gyroscopeEvent.Data[1] = this._axisStatesForeground[0x18];
-                        gyroscopeEvent.Data[2] = this._axisStatesForeground[0x19];
+                        gyroscopeEvent.Data[0] = this._axisStatesForeground[AXIS_GYRO_X];
+                        gyroscopeEvent.Data[1] = this._axisStatesForeground[AXIS_GYRO_Y];
+                        gyroscopeEvent.Data[2] = this._axisStatesForeground[AXIS_GYRO_Z];
                         inputEvent = gyroscopeEvent;
                     }
-                    else if (this.CheckAndSetRange(i, 0x1a, 0x1f))
+                    else if (this.CheckAndSetRange(i, AXIS_ATTI_X, AXIS_ATTI_ROLL))
                     {
                         EventFlinger.SensorEvent attitudeEvent = eventFlinger.ObtainEvent<EventFlinger.SensorEvent>();
                         attitudeEvent.Type = GenericDevice.Feature.Attitude;
-                        attitudeEvent.Data[0] = this._axisStatesForeground[0x1a];
-                        attitudeEvent.Data[1] = this._axisStatesForeground[0x1b];
-                        attitudeEvent.Data[2] = this._axisStatesForeground[0x1c];
-                        attitudeEvent.Data[3] = this._axisStatesForeground[0x1d];
-                        // The data layout is x, y, z, pitch, yaw, roll in slots 0..5. Roll (0x1f)
-                        // and yaw (30) are written out of order but still land in slots 5 and 4.
-                        attitudeEvent.Data[5] = this._axisStatesForeground[0x1f];
-                        attitudeEvent.Data[4] = this._axisStatesForeground[30];
+                        attitudeEvent.Data[0] = this._axisStatesForeground[AXIS_ATTI_X];
+                        attitudeEvent.Data[1] = this._axisStatesForeground[AXIS_ATTI_Y];
+                        attitudeEvent.Data[2] = this._axisStatesForeground[AXIS_ATTI_Z];
+                        attitudeEvent.Data[3] = this._axisStatesForeground[AXIS_ATTI_PITCH];
+                        // The data layout is x, y, z, pitch, yaw, roll in slots 0..5. Roll
+                        // and yaw are written out of order but still land in slots 5 and 4.
+                        attitudeEvent.Data[5] = this._axisStatesForeground[AXIS_ATTI_ROLL];
+                        attitudeEvent.Data[4] = this._axisStatesForeground[AXIS_ATTI_YAW];
                         inputEvent = attitudeEvent;
                     }
-                    else if (this.CheckAndSetRange(i, 0x20, 0x22))
+                    else if (this.CheckAndSetRange(i, AXIS_BRAIN_SIGNAL, AXIS_BRAIN_MEDIATION))
                     {
                         EventFlinger.SensorEvent brainwaveEvent = eventFlinger.ObtainEvent<EventFlinger.SensorEvent>();
                         brainwaveEvent.Type = GenericDevice.Feature.Brainwave;
-                        brainwaveEvent.Data[0] = this._axisStatesForeground[0x20];
-                        brainwaveEvent.Data[1] = this._axisStatesForeground[0x21];
-                        brainwaveEvent.Data[2] = this._axisStatesForeground[0x22];
+                        brainwaveEvent.Data[0] = this._axisStatesForeground[AXIS_BRAIN_SIGNAL];
+                        brainwaveEvent.Data[1] = this._axisStatesForeground[AXIS_BRAIN_ATTENTION];
+                        brainwaveEvent.Data[2] = this._axisStatesForeground[AXIS_BRAIN_MEDIATION];
                         inputEvent = brainwaveEvent;
                     }
                     else
@@ -431,7 +431,7 @@ namespace DalriNo
                         continue;
                     }
                     inputEvent.PlayerId = this._player;
-                    eventFlinger.SendEvent<EventFlinger.InputEvent>(inputEvent, true);
+                    eventFlinger.SendEvent(inputEvent);
                 }
             }
         }
