@@ -1,6 +1,5 @@
 namespace DalriNo
 {
-    using System;
     using global::DalriNo.dinput;
     using global::DalriNo.platform;
     using global::DalriNo.xinput;
@@ -75,7 +74,7 @@ namespace DalriNo
             {
                 if (this._pollTimer == null)
                 {
-                    this._pollTimer = TimerImpl.StartTimer(new Action(this.Poll), this._pollPeriod);
+                    this._pollTimer = TimerImpl.StartTimer(this.Poll, this._pollPeriod);
                 }
             }
         }

@@ -86,7 +86,7 @@ namespace DalriNo
                 return false;
             }
             IMotorOutputSource source = devices[0] as IMotorOutputSource;
-            return (((source != null) && source.SetMotorSpeed(motor, v)) != false);
+            return source != null && source.SetMotorSpeed(motor, v);
         }
 
         public bool SendAttitude(float x, float y, float z, float pitch, float yaw, float roll)
@@ -101,7 +101,7 @@ namespace DalriNo
                 return false;
             }
             IAttitudeOutputSource source = devices[0] as IAttitudeOutputSource;
-            return (((source != null) && source.SendAttitude(x, y, z, pitch, yaw, roll)) != false);
+            return source != null && source.SendAttitude(x, y, z, pitch, yaw, roll);
         }
 
         public void Suspend()
@@ -112,7 +112,7 @@ namespace DalriNo
                 // A device check on the timer's thread may change the lists meanwhile.
                 lock (this._syncRoot)
                 {
-                    foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                    foreach (GenericDevice device in this._devices.SelectMany(devices => devices.Value))
                     {
                         device.Unacquire();
                     }
@@ -128,7 +128,7 @@ namespace DalriNo
                 // A device check on the timer's thread may change the lists meanwhile.
                 lock (this._syncRoot)
                 {
-                    foreach (GenericDevice device in this._devices.SelectMany<KeyValuePair<GenericDevice.Feature, List<GenericDevice>>, GenericDevice>(devices => devices.Value))
+                    foreach (GenericDevice device in this._devices.SelectMany(devices => devices.Value))
                     {
                         device.Acquire();
                     }
@@ -150,7 +150,7 @@ namespace DalriNo
                     return false;
                 }
                 GenericDevice.Feature features = d.Features;
-                return GenericDevice.AllFeatures.Where<GenericDevice.Feature>(feature => (features & feature) == feature).Aggregate<GenericDevice.Feature, bool>(false, (current, feature) => current | this._devices[feature].Remove(d));
+                return GenericDevice.AllFeatures.Where(feature => (features & feature) == feature).Aggregate(false, (current, feature) => current | this._devices[feature].Remove(d));
             }
         }
 
@@ -236,7 +236,7 @@ namespace DalriNo
                 {
                     collection.AddRange(this._devices[feature]);
                 }
-                return collection.Distinct<GenericDevice>().ToList<GenericDevice>();
+                return collection.Distinct().ToList();
             }
         }
 
