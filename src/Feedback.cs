@@ -316,19 +316,19 @@ namespace DalriNo
         }
 
         var type = ev.Type;
-        List<FeedbackEventBase> @events;
+        List<FeedbackEventBase> events;
         if (evs.ContainsKey(type))
         {
-          @events = evs[type];
+          events = evs[type];
         }
         else
         {
-          @events = new List<FeedbackEventBase>();
-          evs[type] = @events;
+          events = new List<FeedbackEventBase>();
+          evs[type] = events;
         }
         // RemoveAll passes each pending event as prev to the new event's ConflictWith.
-        @events.RemoveAll(ev.ConflictWith);
-        @events.Add(ev);
+        events.RemoveAll(ev.ConflictWith);
+        events.Add(ev);
       }
     }
   }

@@ -29,7 +29,7 @@ namespace DalriNo.dinput
 			{
 				device.Value.Hit = false;
 			}
-			var NewDevices = new List<DeviceInstance>();
+			var newDevices = new List<DeviceInstance>();
 			foreach (var d in _directInput.GetDevices())
 			{
 				if (_allDevices.ContainsKey(d.InstanceGuid))
@@ -38,7 +38,7 @@ namespace DalriNo.dinput
 				}
 				else
 				{
-					NewDevices.Add(d);
+					newDevices.Add(d);
 				}
 			}
 
@@ -46,14 +46,14 @@ namespace DalriNo.dinput
 			// inside the loop.
 			foreach (DeviceInstance d in (from device in _allDevices where !device.Value.Hit select device.Value.DInstance).ToList())
 			{
-				var x = _allDevices[d.InstanceGuid];
+				var removed = _allDevices[d.InstanceGuid];
 				_allDevices.Remove(d.InstanceGuid);
 				// Removal is reported after the device leaves the dictionary; a null listener just
 				// skips notification.
 				if (listener != null)
-					listener.OnDeviceRemoved(x);
+					listener.OnDeviceRemoved(removed);
 			}
-			foreach (var d in NewDevices)
+			foreach (var d in newDevices)
 			{
                 // Device types other than mouse, keyboard, gamepad or joystick yield null and are
                 // never tracked, so they reappear as new on every check.

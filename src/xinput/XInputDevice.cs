@@ -65,7 +65,7 @@ namespace DalriNo.xinput
 
                     for (int i = 0; i < _bitmapButtonFlags.Length; i++)
                     {
-                        output.SetKey(_keycodes[i], ((int)_state.Gamepad.Buttons & (int)_bitmapButtonFlags[i]) != 0);
+                        output.SetKey(_keycodes[i], (_state.Gamepad.Buttons & _bitmapButtonFlags[i]) != 0);
                     }
 
                     output.SetAxis(InputStates.AXIS_X, GetAxisValue(_state.Gamepad.LeftThumbX));
