@@ -41,7 +41,7 @@ namespace DalriNo.platform
         /// <summary>
         /// Get mac address
         /// </summary>
-        private static string GetMoAddress()
+        private static string GetMacAddress()
         {
             string mac = "";
             ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
@@ -73,7 +73,7 @@ namespace DalriNo.platform
         {
             try
             {
-                string ident = GetMoAddress() + GetCpuInfo() + GetHDid();
+                string ident = GetMacAddress() + GetCpuInfo() + GetHDid();
                 MD5CryptoServiceProvider md5Hasher = new MD5CryptoServiceProvider();
                 byte[] bytes = Encoding.UTF8.GetBytes(ident);
                 byte[] hash = md5Hasher.ComputeHash(bytes);
